@@ -11,9 +11,11 @@ namespace CalreRia.Services
     {
         private readonly HttpClient _http;
         private readonly JsonSerializerOptions _json;
+        private readonly string[] _hosts;
 
-        public ApiService()
+        public ApiService(LauncherConfig config)
         {
+            _hosts = config.apiHosts;
             _http = new HttpClient(new HttpClientHandler
             {
                 AllowAutoRedirect = true
@@ -39,8 +41,8 @@ namespace CalreRia.Services
 
             string[] urls = new string[]
             {
-                "https://game-portal.example/api/login",
-                "https://www.game-portal.example/api/login"
+                _hosts[0] + "/api/login",
+                _hosts[1] + "/api/login"
             };
 
             LoginResponse last = null;
@@ -143,8 +145,8 @@ namespace CalreRia.Services
 
             string[] urls = new string[]
             {
-                "https://game-portal.example/api/register",
-                "https://www.game-portal.example/api/register"
+                _hosts[0] + "/api/register",
+                _hosts[1] + "/api/register"
             };
 
             RegisterResponse last = null;
@@ -209,8 +211,8 @@ namespace CalreRia.Services
         {
             string[] urls = new string[]
             {
-                "https://game-portal.example/api/online?limit=1",
-                "https://www.game-portal.example/api/online?limit=1"
+                _hosts[0] + "/api/online?limit=1",
+                _hosts[1] + "/api/online?limit=1"
             };
 
             Exception lastError = null;
@@ -260,9 +262,9 @@ namespace CalreRia.Services
             // string instead, which the Contains check detects.
             string[] urls = new string[]
             {
-                "https://game-portal.example/api/balance",
-                "https://www.game-portal.example/api/balance",
-                "https://game-portal.example/api/balance?token=" + Uri.EscapeDataString(token)
+                _hosts[0] + "/api/balance",
+                _hosts[1] + "/api/balance",
+                _hosts[0] + "/api/balance?token=" + Uri.EscapeDataString(token)
             };
 
             foreach (string url in urls)
@@ -307,8 +309,8 @@ namespace CalreRia.Services
         {
             string[] urls = new string[]
             {
-                "https://game-portal.example/api/news",
-                "https://www.game-portal.example/api/news"
+                _hosts[0] + "/api/news",
+                _hosts[1] + "/api/news"
             };
 
             Exception lastError = null;
