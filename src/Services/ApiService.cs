@@ -18,7 +18,7 @@ namespace CalreRia.Services
             _hosts = config.apiHosts;
             _http = new HttpClient(new HttpClientHandler
             {
-                AllowAutoRedirect = true
+                AllowAutoRedirect = false
             });
 
             _json = new JsonSerializerOptions

@@ -212,13 +212,14 @@ namespace CalreRia.Services
         }
 
         /// <summary>
-        /// Creating the folders can itself throw, and that exception is not caught here.
+        /// A folder that cannot be created, such as UserData in a program folder the user cannot
+        /// write to, is skipped; the write to it then fails on its own and the next one is tried.
         /// </summary>
         private static void EnsureStorageFolders()
         {
-            Directory.CreateDirectory(Folder);
-            Directory.CreateDirectory(InstallerFolder);
-            Directory.CreateDirectory(PortableFolder);
+            try { Directory.CreateDirectory(Folder); } catch { }
+            try { Directory.CreateDirectory(InstallerFolder); } catch { }
+            try { Directory.CreateDirectory(PortableFolder); } catch { }
         }
 
         private void Normalize()

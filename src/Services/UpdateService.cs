@@ -196,9 +196,10 @@ try {{
     Remove-Item -Path $PSCommandPath -Force -ErrorAction SilentlyContinue
 }} catch {{
     $_ | Out-File -FilePath $log -Append -Encoding UTF8
+    Add-Type -AssemblyName System.Windows.Forms
     [System.Windows.Forms.MessageBox]::Show('Launcher update failed. Please start the launcher as administrator or reinstall using the latest setup. Log: ' + $log, 'CalreRia Update') | Out-Null
 }}
-".Replace("\r\n", "\n"));
+".Replace("\r\n", "\n"), new System.Text.UTF8Encoding(true));
 
             bool needsElevation = !IsDirectoryWritable(appDir);
             var psi = new ProcessStartInfo

@@ -56,5 +56,28 @@ namespace CalreRia.Tests
             Assert.Equal("", loaded.Token);
             Assert.Contains("\"veteran\"", File.ReadAllText(LocalSettings.FilePath));
         }
+
+        [Fact]
+        public void SettingsAreSavedAndLoadedWhenTheFolderBesideTheExeCannotBeCreated()
+        {
+            // A file named UserData in the program folder keeps the portable folder from being
+            // created, as a program folder that the user cannot write to does.
+            string app = Directory.CreateDirectory(Path.Combine(_root, "app")).FullName;
+            File.WriteAllText(Path.Combine(app, "UserData"), "");
+            object oldBase = AppContext.GetData("APP_CONTEXT_BASE_DIRECTORY");
+            AppContext.SetData("APP_CONTEXT_BASE_DIRECTORY", app + Path.DirectorySeparatorChar);
+            try
+            {
+                var settings = LocalSettings.Load();
+                settings.Username = "player";
+                settings.Save();
+
+                Assert.Equal("player", LocalSettings.Load().Username);
+            }
+            finally
+            {
+                AppContext.SetData("APP_CONTEXT_BASE_DIRECTORY", oldBase);
+            }
+        }
     }
 }

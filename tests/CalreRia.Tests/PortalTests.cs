@@ -8,6 +8,8 @@ using System.Net.Sockets;
 using System.Text.Json.Nodes;
 using System.Threading.Tasks;
 using CalreRia.Services;
+using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.Http;
 using Xunit;
 
 namespace CalreRia.Tests
@@ -42,6 +44,21 @@ namespace CalreRia.Tests
             Assert.Equal(email, login.account.username);
             Assert.False(wrong.success);
             Assert.Equal("Invalid username or password.", wrong.message);
+        }
+
+        [Fact]
+        public async Task SignInPostsAgainToWhereTheHostRedirectsIt()
+        {
+            string email = NewEmail();
+            await _api.RegisterAsync(email, "secret");
+            await using var moved = WebApplication.Create(new[] { "--urls", "http://127.0.0.1:0", "--Logging:LogLevel:Default", "Warning" });
+            moved.MapPost("/api/login", () => Results.Redirect(_portal.Url + "/api/login"));
+            await moved.StartAsync();
+
+            var login = await new ApiService(_portal.Config(moved.Urls.First(), moved.Urls.First())).LoginAsync(email, "secret");
+
+            Assert.True(login.success);
+            Assert.Equal(email, login.account.username);
         }
 
         [Fact]
@@ -164,7 +181,7 @@ namespace CalreRia.Tests
             string config = Directory.GetFiles(temp, "LauncherConfig.json", SearchOption.AllDirectories).Single();
             Assert.Equal("1.1.0", (string)JsonNode.Parse(File.ReadAllText(config))["update"]["currentVersion"]);
             Assert.True(File.Exists(Path.Combine(Path.GetDirectoryName(config), "CalreRia.dll")));
-            Assert.Single(Directory.GetFiles(temp, "CalreRiaUpdate_*.ps1"));
+            Assert.Equal(new byte[] { 0xEF, 0xBB, 0xBF }, File.ReadAllBytes(Directory.GetFiles(temp, "CalreRiaUpdate_*.ps1").Single()).Take(3));
             Assert.Contains(reports.Items, r => r.Status == "Downloading update..." && r.Percent == 100);
             Assert.Equal(("Restarting launcher...", 100.0), (reports.Items.Last().Status, reports.Items.Last().Percent));
         }
