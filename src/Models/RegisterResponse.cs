@@ -1,5 +1,3 @@
-using System.Net.Http;
-
 namespace CalreRia.Models
 {
     public class RegisterResponse
